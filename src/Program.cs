@@ -1,0 +1,45 @@
+/*
+ * Starts the app as a single instance guarded by a named mutex, and lets a freshly updated copy
+ * wait for the old one to exit before showing the main form.
+ */
+using System;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Pelex.UI;
+
+namespace Pelex
+{
+    internal static class Program
+    {
+        [STAThread]
+        private static void Main(string[] args)
+        {
+            bool updated = args.Contains("--atualizado");
+            bool first;
+            using (var single = new Mutex(true, @"Pelex.SingleInstance", out first)) {
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+
+                // After an update, the old process may still hold the mutex, so the new one waits
+                // for it instead of reporting a duplicate.
+                if (!first && updated) first = WaitForPrevious(single);
+
+                if (!first) {
+                    MessageBox.Show("O Pelex já está aberto.", "Pelex", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    return;
+                }
+
+                Application.Run(new MainForm(updated));
+            }
+        }
+
+        private static bool WaitForPrevious(Mutex instance)
+        {
+            // Waits up to 30 seconds. An abandoned mutex means the previous owner ended without
+            // releasing it; the wait still grants ownership, so it counts as acquired.
+            try { return instance.WaitOne(TimeSpan.FromSeconds(30)); }
+            catch (AbandonedMutexException) { return true; }
+        }
+    }
+}
