@@ -45,11 +45,14 @@ namespace Pelex.UI
         public FpsDisplay(Func<IEnumerable<MirrorSession>> activeSessions)
         {
             this.activeSessions = activeSessions;
-            CreateHandle(new CreateParams { Parent = new IntPtr(-3) });  // HWND_MESSAGE: no window of our own
+            // HWND_MESSAGE: no window of our own. Mono's X11 windows have no message-only parent and
+            // need a caption, so there a hidden top-level window takes its place.
+            bool win32 = Environment.OSVersion.Platform == PlatformID.Win32NT;
+            CreateHandle(new CreateParams { Parent = win32 ? new IntPtr(-3) : IntPtr.Zero, Caption = "" });
             follow.Tick += delegate { FollowWindows(); };
             onForeground = (h, e, window, o, c, t, time) => ForegroundChanged(window);
-            hook = Native.SetWinEventHook(Native.EVENT_SYSTEM_FOREGROUND, Native.EVENT_SYSTEM_FOREGROUND, // window activated
-                IntPtr.Zero, onForeground, 0, 0, Native.WINEVENT_OUTOFCONTEXT);
+            hook = Native.SetWinEventHook(Native.EventSystemForeground, Native.EventSystemForeground, // window activated
+                IntPtr.Zero, onForeground, 0, 0, Native.WinEventOutOfContext);
             // The hook reports only later changes, so the window already in front is checked once
             // here.
             ForegroundChanged(Native.GetForegroundWindow());
@@ -90,11 +93,11 @@ namespace Pelex.UI
             }
 
             var key = QuoteKey(Native.GetKeyboardLayout(thread));
-            Native.RegisterHotKey(Handle, HotkeyShiftId, Native.MOD_CONTROL | Native.MOD_SHIFT | Native.MOD_NOREPEAT, key);
+            Native.RegisterHotKey(Handle, HotkeyShiftId, Native.ModControl | Native.ModShift | Native.ModNoRepeat, key);
             // The digit keys '0' to '9' share their virtual-key codes with the characters, so this
             // compares the key code directly.
             if (key < '0' || key > '9')  // Ctrl+Shift+0..9 already selects viewport presets
-                Native.RegisterHotKey(Handle, HotkeyId, Native.MOD_CONTROL | Native.MOD_NOREPEAT, key);
+                Native.RegisterHotKey(Handle, HotkeyId, Native.ModControl | Native.ModNoRepeat, key);
         }
 
         static uint QuoteKey(IntPtr layout)
@@ -110,7 +113,7 @@ namespace Pelex.UI
         {
             // Every WM_HOTKEY raises the same event, so subscribers cannot tell HotkeyId from
             // HotkeyShiftId.
-            if (m.Msg == Native.WM_HOTKEY && HotkeyPressed != null) HotkeyPressed();
+            if (m.Msg == Native.WmHotkey && HotkeyPressed != null) HotkeyPressed();
             base.WndProc(ref m);
         }
 
@@ -146,7 +149,9 @@ namespace Pelex.UI
             Native.UnhookWinEvent(hook);
             Native.UnregisterHotKey(Handle, HotkeyId);
             Native.UnregisterHotKey(Handle, HotkeyShiftId);
-            DestroyHandle();
+            // Mono's X11 DestroyWindow only accepts a control's window, so there the handle is let
+            // go instead and its hidden window ends with the process.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) DestroyHandle(); else ReleaseHandle();
         }
     }
 
@@ -186,7 +191,7 @@ namespace Pelex.UI
                 // The tool-window style keeps it out of Alt+Tab. The transparent style, together
                 // with the layering that Opacity below 1 brings, lets clicks pass through to the
                 // window beneath.
-                cp.ExStyle |= Native.WS_EX_TOOLWINDOW | Native.WS_EX_NOACTIVATE | Native.WS_EX_TRANSPARENT;
+                cp.ExStyle |= Native.ExToolWindow | Native.ExNoActivate | Native.ExTransparent;
                 return cp;
             }
         }
@@ -215,23 +220,23 @@ namespace Pelex.UI
             // The style is changed only when the overlay and its target are in different topmost
             // bands.
             if (above != IsTopmost(Handle))
-                Native.SetWindowPos(Handle, new IntPtr(above ? Native.HWND_TOPMOST : Native.HWND_NOTOPMOST),
-                                    0, 0, 0, 0, Native.SWP_NOMOVE | Native.SWP_NOSIZE | Native.SWP_NOACTIVATE);
+                Native.SetWindowPos(Handle, new IntPtr(above ? Native.HwndTopmost : Native.HwndNoTopmost),
+                                    0, 0, 0, 0, Native.SwpNoMove | Native.SwpNoSize | Native.SwpNoActivate);
 
             // Slotting in right above the window keeps it with the window when other windows are raised
-            var behind = Native.GetWindow(Target, Native.GW_HWNDPREV);
-            var flags = Native.SWP_NOSIZE | Native.SWP_NOACTIVATE;
+            var behind = Native.GetWindow(Target, Native.GwHwndPrev);
+            var flags = Native.SwpNoSize | Native.SwpNoActivate;
             // Passing the window above the target as the insert-after window puts the overlay
             // right over the target. If the overlay is already there, only its position is
             // updated.
-            if (behind == Handle) flags |= Native.SWP_NOZORDER;
+            if (behind == Handle) flags |= Native.SwpNoZOrder;
             else if (behind != IntPtr.Zero && IsTopmost(behind) != above) behind = IntPtr.Zero;  // never promote it into the always-on-top band
             // A zero insert-after handle is HWND_TOP, which puts the overlay at the top of its
             // current band.
             Native.SetWindowPos(Handle, behind, point.X + Gap, point.Y + Gap, 0, 0, flags);
         }
 
-        static bool IsTopmost(IntPtr window) { return (Native.GetWindowLong(window, Native.GWL_EXSTYLE) & Native.WS_EX_TOPMOST) != 0; }
+        static bool IsTopmost(IntPtr window) { return (Native.GetWindowLong(window, Native.GwlExStyle) & Native.ExTopmost) != 0; }
 
         protected override void OnPaint(PaintEventArgs e)
         {

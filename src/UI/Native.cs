@@ -15,6 +15,7 @@ namespace Pelex.UI
         /// Used as both bounds of SetWinEventHook, so only foreground-change events are received.
         /// </summary>
         public const uint EventSystemForeground = 0x0003;
+        public const uint WinEventOutOfContext = 0x0000;
         public const uint GwHwndPrev = 3;
         public const uint ModControl = 0x0002;
         public const uint ModShift = 0x0004;
@@ -34,6 +35,10 @@ namespace Pelex.UI
         /// activation unchanged.
         /// </summary>
         public const uint SwpNoSize = 0x0001, SwpNoMove = 0x0002, SwpNoZOrder = 0x0004, SwpNoActivate = 0x0010;
+        /// <summary>
+        /// Insert-after handles for SetWindowPos that move a window into or out of the topmost band.
+        /// </summary>
+        public const int HwndTopmost = -1, HwndNoTopmost = -2;
 
         /// <summary>
         /// A delegate passed to SetWinEventHook must stay referenced by the caller for as long as
