@@ -309,7 +309,7 @@ public sealed class Adb {
         // combined output.
         const string Shell = "dumpsys media.player; dumpsys display | grep DisplayInfo; " +
             "echo peak_refresh_rate=$(settings get system peak_refresh_rate)";
-        return PhoneLimits.Parse(Run(8000, "-s", serial, "shell", Shell).Output);
+        return PhoneLimits.Parse(Run(8000, "-s", serial, "shell", PhoneLimits.Command).Output);
     }
 
     // The phone's Android SDK level. Returns 0 if it can't be read.
