@@ -559,7 +559,8 @@ public sealed class Engine {
     }
 
     public static string DownloadUrl {
-        get { return BaseUrl + Current.Folder + ".zip"; }
+        // PELEX_ENGINE overrides the folder the archive is downloaded from, without rebuilding.
+        get { return (Environment.GetEnvironmentVariable("PELEX_ENGINE") ?? BaseUrl) + Current.Folder + ".zip"; }
     }
 
     private readonly string appFolder;

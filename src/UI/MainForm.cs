@@ -58,10 +58,10 @@ namespace Pelex.UI
         readonly Timer updateTimer = new Timer { Interval = 6 * 60 * 60 * 1000 };
         /// <summary>
         /// Built with the running executable's path and assembly version, which it compares against
-        /// releases found online.
+        /// releases found online. PELEX_UPDATES overrides the site without rebuilding.
         /// </summary>
         readonly Updater updater = new Updater(
-            "https://updates.example/pelex/",
+            Environment.GetEnvironmentVariable("PELEX_UPDATES") ?? Updater.Site,
             Application.ExecutablePath,
             typeof(MainForm).Assembly.GetName().Version);
 

@@ -49,7 +49,12 @@ namespace Pelex.UI
 
             later.DialogResult = DialogResult.Cancel;
             update.Click += (_, __) => Install();
-            openSite.Click += (_, __) => System.Diagnostics.Process.Start("https://pelex.example/#versoes");
+            // Mono's shell execute never hands an address on to xdg-open, so off Windows it is
+            // called by name.
+            openSite.Click += (_, __) => {
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT) System.Diagnostics.Process.Start("https://pelex.example/#versoes");
+                else System.Diagnostics.Process.Start("xdg-open", "https://pelex.example/#versoes");
+            };
             // The site button stays hidden until an install fails.
             openSite.Visible = false;
             update.Anchor = later.Anchor = openSite.Anchor = AnchorStyles.Left;
@@ -115,13 +120,14 @@ namespace Pelex.UI
             // which cancels the download instead of closing.
             later.Text = "Cancelar";
             ShowStatus("Baixando a versão " + latest.Name + "...", false);
+            var result = DialogResult.None;
             try {
                 await updater.InstallAsync(latest, (int percent) => ShowStatus("Baixando a versão " + latest.Name + "... " + percent + "%", false), installing.Token);
-                DialogResult = DialogResult.OK;
+                result = DialogResult.OK;
             } catch (OperationCanceledException) {
                 // Reached when the install ends by cancellation, which closes the dialog with
                 // Cancel.
-                DialogResult = DialogResult.Cancel;
+                result = DialogResult.Cancel;
             } catch (Exception failure) {
                 // Network errors get a fixed hint; any other failure shows its own message.
                 ShowStatus(failure is System.Net.WebException ? "Não foi possível baixar. Confira a internet e tente de novo." : failure.Message, true);
@@ -133,6 +139,9 @@ namespace Pelex.UI
                 installing.Dispose();
                 installing = null;
             }
+            // Set once installing is cleared: Mono closes the form at once, and OnFormClosing
+            // refuses to close while an install runs.
+            if (result != DialogResult.None) DialogResult = result;
         }
 
         private void ShowStatus(string text, bool error)
