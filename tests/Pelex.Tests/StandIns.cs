@@ -24,13 +24,19 @@ namespace Pelex.Tests
         public StandIns()
         {
             string folder = Path.Combine(DataFolder, "engine", "scrcpy-win64-v5.0.1");
+            LayEngine(folder);
+            phones = Path.Combine(folder, "phones.txt");
+            Engine = new Engine(Path.Combine(DataFolder, "app"), DataFolder);
+            Adb = new Adb(Engine.AdbPath);
+        }
+
+        /// <summary>The stand-in engine built beside the tests, with the sample phones file.</summary>
+        public static void LayEngine(string folder)
+        {
             Directory.CreateDirectory(folder);
             foreach (var file in new[] { "adb.exe", "scrcpy.exe", "phones.txt" })
                 File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(folder, file));
             File.WriteAllText(Path.Combine(folder, "scrcpy-server"), "");
-            phones = Path.Combine(folder, "phones.txt");
-            Engine = new Engine(Path.Combine(DataFolder, "app"), DataFolder);
-            Adb = new Adb(Engine.AdbPath);
         }
 
         public string Phones { get { return File.ReadAllText(phones); } }

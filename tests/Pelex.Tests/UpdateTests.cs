@@ -113,10 +113,7 @@ namespace Pelex.Tests
         byte[] EngineArchive()
         {
             string engine = Path.Combine(folder, "archive", "scrcpy-win64-v5.0.1");
-            Directory.CreateDirectory(engine);
-            foreach (var file in new[] { "adb.exe", "scrcpy.exe", "phones.txt" })
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(engine, file));
-            File.WriteAllText(Path.Combine(engine, "scrcpy-server"), "");
+            StandIns.LayEngine(engine);
             string zip = Path.Combine(folder, "scrcpy-win64-v5.0.1.zip");
             ZipFile.CreateFromDirectory(Path.GetDirectoryName(engine), zip, CompressionLevel.Fastest, false);
             return File.ReadAllBytes(zip);
