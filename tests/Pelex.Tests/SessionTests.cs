@@ -36,7 +36,8 @@ namespace Pelex.Tests
             standIns.EditPhone(StandIns.Galaxy, l => l + " audio=raw,opus");
             var session = standIns.Session(StandIns.Galaxy, ConnectionMode.Usb);
             session.Start();
-            StandIns.WaitFor(() => session.State == SessionState.Running);
+            // The refusal comes after the device line, so the first launch may already be running.
+            StandIns.WaitFor(() => session.State == SessionState.Running && session.AudioDescription != "FLAC, sem perdas");
 
             Assert.Equal("PCM, sem perdas", session.AudioDescription);
             session.Stop();
@@ -49,7 +50,7 @@ namespace Pelex.Tests
             standIns.EditPhone(StandIns.Galaxy, l => l.Replace(" hevc=1920x1080@120", ""));
             var session = standIns.Session(StandIns.Galaxy, ConnectionMode.Usb, r => r.H265 = true);
             session.Start();
-            StandIns.WaitFor(() => session.State == SessionState.Running);
+            StandIns.WaitFor(() => session.State == SessionState.Running && session.Message != "Espelhando em H.265");
 
             Assert.Equal("Espelhando em H.264", session.Message);
             session.Stop();

@@ -5,6 +5,10 @@ using System.Linq;
 using System.Threading;
 using Pelex.Core;
 
+// The stand-ins are whole processes, and Pelex waits a bounded time for a helper's last output
+// lines; test classes running side by side on a small machine can make that output late.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Pelex.Tests
 {
     /// <summary>

@@ -146,11 +146,12 @@ namespace Pelex.Tests
             {
                 string data = Path.Combine(folder, "data");
                 var engine = new Engine(Path.Combine(folder, "app"), data);
-                var progress = new List<int>();
-                var refused = await Assert.ThrowsAsync<InvalidDataException>(() => engine.InstallAsync(progress.Add));
+                // Progress is reported from the download's own threads, and may arrive after it ends.
+                var progress = new System.Collections.Concurrent.ConcurrentQueue<int>();
+                var refused = await Assert.ThrowsAsync<InvalidDataException>(() => engine.InstallAsync(progress.Enqueue));
 
                 Assert.Equal("O arquivo baixado não confere com o original e foi descartado por segurança.", refused.Message);
-                Assert.Contains(100, progress);
+                StandIns.WaitFor(() => progress.Contains(100), 5);
                 Assert.False(engine.IsInstalled);
                 Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(data, "engine")));
             }
