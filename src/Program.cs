@@ -15,6 +15,9 @@ namespace Pelex
         [STAThread]
         private static void Main(string[] args)
         {
+            // Mono blocks a pool thread on each read of a session's output and on its exit wait,
+            // so a higher floor leaves threads for the device list and for stopping sessions.
+            ThreadPool.SetMinThreads(32, 32);
             bool updated = args.Contains("--atualizado");
             bool first;
             using (var single = new Mutex(true, @"Pelex.SingleInstance", out first)) {
