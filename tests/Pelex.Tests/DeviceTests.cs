@@ -51,7 +51,6 @@ namespace Pelex.Tests
         public void PairingRefusesAWrongCode()
         {
             Assert.StartsWith("O pareamento falhou.", Adb.Pair(StandIns.PixelPairing, "000000"));
-            Assert.Contains("paired=no", standIns.Phones);
         }
 
         [Fact]

@@ -51,7 +51,7 @@ namespace Pelex.Tests
         public void HandBrokenValuesAreRepaired()
         {
             var loaded = LoadFile("{\"Mode\":7,\"Usb\":{\"Audio\":9,\"Latency\":1,\"Video\":2,\"Fps\":60}," +
-                "\"Wifi\":{\"Audio\":1,\"Latency\":1,\"Video\":3,\"Fps\":45},\"Extras\":null,\"RecentAddresses\":null}");
+                "\"Wifi\":{\"Audio\":1,\"Latency\":1,\"Video\":3,\"Fps\":45},\"Ip\":null,\"Extras\":null,\"RecentAddresses\":null}");
 
             Assert.Equal(ConnectionMode.Usb, loaded.Mode);
             // An undefined enum replaces the whole profile.

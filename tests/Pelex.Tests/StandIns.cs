@@ -45,11 +45,15 @@ namespace Pelex.Tests
 
         public string Phones { get { return File.ReadAllText(phones); } }
 
-        /// <summary>Edits the line of the phone with this text in it, as a tester would.</summary>
+        /// <summary>
+        /// Edits the line of the phone with this text in it, as a tester would, through a new file
+        /// renamed over the old one, so a running stand-in never reads it half written.
+        /// </summary>
         public void EditPhone(string phone, Func<string, string> edit)
         {
             var lines = File.ReadAllLines(phones).Select(l => !l.StartsWith("#") && l.Contains(phone) ? edit(l) : l).ToArray();
-            File.WriteAllLines(phones, lines);
+            File.WriteAllLines(phones + ".tmp", lines);
+            File.Replace(phones + ".tmp", phones, null);
         }
 
         public MirrorSession Session(string serial, ConnectionMode mode, Action<MirrorRequest> change = null)

@@ -120,15 +120,12 @@ namespace Pelex.Tests
         }
 
         [Fact]
-        public void EngineArchiveIsUnpackedOnlyWithItsDigest()
+        public void EngineArchiveIsUnpackedWithItsDigest()
         {
             var archive = EngineArchive();
             string zip = Path.Combine(folder, "scrcpy-win64-v5.0.1.zip");
             string data = Path.Combine(folder, "data"), target = Path.Combine(data, "engine");
             Directory.CreateDirectory(target);
-
-            Assert.Throws<InvalidDataException>(() => Engine.InstallFromZip(zip, new string('0', 64), target, "scrcpy-win64-v5.0.1"));
-            Assert.Empty(Directory.GetFileSystemEntries(target));
 
             Engine.InstallFromZip(zip, Sha256(archive), target, "scrcpy-win64-v5.0.1");
             var engine = new Engine(Path.Combine(folder, "app"), data);

@@ -31,7 +31,7 @@ namespace Pelex.Stubs
                     file.Save();
                     return 0;
                 case "devices":
-                    Console.Write(Devices(file, list.Contains("-l")));
+                    Console.Write(Devices(file));
                     return 0;
                 case "mdns":
                     if (list.Count < 2 || list[1] != "services") break;
@@ -56,23 +56,22 @@ namespace Pelex.Stubs
             return 1;
         }
 
-        static string Devices(PhoneFile file, bool details)
+        static string Devices(PhoneFile file)
         {
             var text = new StringBuilder("List of devices attached\n");
             int transport = 0;
             foreach (var phone in file.Phones)
             {
-                if (phone.OnCable) text.Append(Row(phone, phone["serial"], phone["state"], "usb:1-" + (transport + 1) + " ", details, ++transport));
+                if (phone.OnCable) text.Append(Row(phone, phone["serial"], phone["state"], "usb:1-" + (transport + 1) + " ", ++transport));
                 foreach (var address in phone.Connections)
-                    text.Append(Row(phone, address, phone.Is("drop") ? "offline" : "device", "", details, ++transport));
+                    text.Append(Row(phone, address, phone.Is("drop") ? "offline" : "device", "", ++transport));
             }
             return text.Append('\n').ToString();
         }
 
-        static string Row(Phone phone, string serial, string state, string usb, bool details, int transport)
+        static string Row(Phone phone, string serial, string state, string usb, int transport)
         {
             string row = serial.PadRight(22) + " " + state;
-            if (!details) return row + "\n";
             // Only a phone that accepts commands tells its product, model and device names.
             string product = phone.Model.ToLowerInvariant();
             string names = state == "device" ? "product:" + product + " model:" + phone.Model + " device:" + product + " " : "";
@@ -91,24 +90,18 @@ namespace Pelex.Stubs
             return text.ToString();
         }
 
-        /// <summary>Splits "host:port", with 5555 when no port is given.</summary>
+        /// <summary>Splits "host:port"; Pelex always gives the port.</summary>
         static string[] Split(string address)
         {
             int colon = address.LastIndexOf(':');
-            return colon < 0 ? new[] { address, "5555" } : new[] { address.Substring(0, colon), address.Substring(colon + 1) };
+            return new[] { address.Substring(0, colon), address.Substring(colon + 1) };
         }
 
         static int Connect(PhoneFile file, string address)
         {
             var parts = Split(address);
-            address = parts[0] + ":" + parts[1];
             var phone = file.ByIp(parts[0]);
             if (phone == null || phone.Is("drop")) return Fail("failed to connect to '" + address + "': No route to host");
-            if (phone.Connections.Contains(address))
-            {
-                Console.WriteLine("already connected to " + address);
-                return 0;
-            }
 
             bool wireless = phone.WirelessDebugging && parts[1] == phone["connect"];
             if (!wireless && parts[1] != phone["tcpip"]) return Fail("failed to connect to '" + address + "': Connection refused");
@@ -248,7 +241,7 @@ namespace Pelex.Stubs
             var rates = new[] { 60, phone.Number("hz", 60) }.Distinct().OrderBy(r => r);
             string modes = string.Join(", ", rates.Select((r, i) =>
                 "{id=" + (i + 1) + ", width=" + screen[0] + ", height=" + screen[1] + ", fps=" + r + ".0}"));
-            return "DISPLAY MANAGER (dumpsys display)\n  Logical Displays: size=1\n  Display 0:\n" +
+            return "  Display 0:\n" +
                 "    mBaseDisplayInfo=DisplayInfo{\"Built-in Screen\", displayId 0, type INTERNAL, real " +
                 screen[0] + " x " + screen[1] + ", modes [" + modes + "]}\n";
         }

@@ -29,9 +29,9 @@ namespace Pelex.Stubs
 
             string serial = option("serial");
             var file = PhoneFile.Read();
-            var phone = serial == null ? file.Phones.FirstOrDefault(p => p.OnCable) : file.BySerial(serial);
-            if (phone == null) return Fail(serial == null ? "Could not find any ADB device" : "Could not find ADB device " + serial + ":");
-            bool network = serial != null && phone.Connections.Contains(serial);
+            var phone = file.BySerial(serial);
+            if (phone == null) return Fail("Could not find ADB device " + serial + ":");
+            bool network = phone.Connections.Contains(serial);
             string state = network ? (phone.Is("drop") ? "offline" : "device") : phone["state"];
             if (state == "unauthorized") return Fail("Device is unauthorized:\nERROR:     -->   (usb)  " + serial + "    unauthorized");
             if (state != "device") return Fail("Device could not be connected (state=" + state + ")");
@@ -43,7 +43,7 @@ namespace Pelex.Stubs
             if (video && option("video-codec") == "h265" && phone.Encoder("hevc") == null)
                 return Fail("Could not create default video encoder for h265");
 
-            string codec = option("audio-codec") ?? "opus";
+            string codec = option("audio-codec");
             var accepted = phone["audio"].Length > 0 ? phone["audio"].Split(',') : new[] { "opus", "aac", "flac", "raw" };
             if (sdk < 30) Say("WARN: Audio disabled: it is not supported before Android 11");
             else if (option("audio-dup") != null && sdk < 33) Say("WARN: Audio disabled: --audio-dup is not supported before Android 13");
@@ -58,9 +58,8 @@ namespace Pelex.Stubs
                 Say("INFO: Recording started to " + Path.GetExtension(record).TrimStart('.') + " file: " + record);
             }
 
-            int wanted;
-            if (!int.TryParse(option("max-fps"), out wanted)) wanted = 60;
-            int fps = Math.Min(wanted, phone.Number("hz", 60));
+            // Pelex gives --max-fps with every video stream.
+            int fps = video ? Math.Min(int.Parse(option("max-fps")), phone.Number("hz", 60)) : 0;
             for (int second = 1; ; second++)
             {
                 Thread.Sleep(1000);
@@ -68,7 +67,7 @@ namespace Pelex.Stubs
                 if (recording != null) { recording.WriteLine("second " + second + ": " + (video ? fps + " frames and sound" : "sound")); recording.Flush(); }
 
                 // The phone leaves when it is unplugged, disconnected, or its network drops.
-                phone = PhoneFile.Read().BySerial(serial ?? phone["serial"]);
+                phone = PhoneFile.Read().BySerial(serial);
                 if (phone == null || (network && phone.Is("drop")))
                 {
                     if (recording != null) recording.Dispose();
