@@ -495,10 +495,11 @@ namespace Pelex.Core
                 stopRequested = true;
                 p = process;
             }
-            // With no process, for instance during a reconnect wait, the flag alone ends the
-            // session.
+            // With no process, for instance during a reconnect wait or a relaunch, the session is
+            // reported Stopped here, and the flag keeps any later relaunch from starting.
             if (p == null)
             {
+                SetState(SessionState.Stopped, "Encerrado");
                 return;
             }
             try

@@ -93,11 +93,11 @@ namespace Pelex.UI
             }
 
             var key = QuoteKey(Native.GetKeyboardLayout(thread));
-            Native.RegisterHotKey(Handle, HotkeyShiftId, Native.ModControl | Native.ModShift | Native.ModNoRepeat, key);
+            Native.RegisterHotKey(Handle, HotkeyId, Native.ModControl | Native.ModNoRepeat, key);
             // The digit keys '0' to '9' share their virtual-key codes with the characters, so this
             // compares the key code directly.
             if (key < '0' || key > '9')  // Ctrl+Shift+0..9 already selects viewport presets
-                Native.RegisterHotKey(Handle, HotkeyId, Native.ModControl | Native.ModNoRepeat, key);
+                Native.RegisterHotKey(Handle, HotkeyShiftId, Native.ModControl | Native.ModShift | Native.ModNoRepeat, key);
         }
 
         static uint QuoteKey(IntPtr layout)

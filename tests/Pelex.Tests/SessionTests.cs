@@ -44,6 +44,19 @@ namespace Pelex.Tests
         }
 
         [Fact]
+        public void StopDuringTheCodecRetryEndsTheSession()
+        {
+            standIns.EditPhone(StandIns.Galaxy, l => l + " audio=raw,opus");
+            var session = standIns.Session(StandIns.Galaxy, ConnectionMode.Usb);
+            // "Encerrar" pressed while the row says the sound is being adjusted, before the next launch.
+            session.Changed += s => { if (s.Message == "Ajustando o som para este celular...") s.Stop(); };
+            session.Start();
+            StandIns.WaitFor(() => session.State == SessionState.Stopped);
+
+            Assert.False(session.IsActive);
+        }
+
+        [Fact]
         public void RefusedVideoTuningRetriesWithoutIt()
         {
             // H.265 asked of a phone whose encoder only does H.264.
