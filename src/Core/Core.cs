@@ -264,10 +264,10 @@ public sealed class Adb {
 
         // 5555 is the conventional adb TCP port; DisableNetwork recognizes serials on this port
         // when it switches them back.
-        var result = Run(10000, "-s", serial, "tcpip", 5555.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        var result = Run(10000, "-s", serial, "tcpip", HostAddress.DefaultPort.ToString(System.Globalization.CultureInfo.InvariantCulture));
         if (result.ExitCode != 0) return "O celular não aceitou ligar o modo Wi-Fi: " + result.Output.Trim();
 
-        address = ip + ":" + 5555;
+        address = ip + ":" + HostAddress.DefaultPort;
         string last = null;
         // Makes up to five connect attempts one second apart. If none succeeds, the error message
         // from the last attempt is returned, for example the refused message when the listener
@@ -299,7 +299,7 @@ public sealed class Adb {
     public void DisableNetwork(string serial) {
         // Only a serial on port 5555 is told to return to USB mode; other network serials are only
         // disconnected.
-        if (serial.EndsWith(":" + 5555)) Run(8000, "-s", serial, "usb");
+        if (serial.EndsWith(":" + HostAddress.DefaultPort)) Run(8000, "-s", serial, "usb");
         Run(5000, "disconnect", serial);
     }
 
@@ -307,8 +307,6 @@ public sealed class Adb {
     public PhoneLimits Limits(string serial) {
         // A single shell call runs three commands on the phone, and PhoneLimits.Parse reads their
         // combined output.
-        const string Shell = "dumpsys media.player; dumpsys display | grep DisplayInfo; " +
-            "echo peak_refresh_rate=$(settings get system peak_refresh_rate)";
         return PhoneLimits.Parse(Run(8000, "-s", serial, "shell", PhoneLimits.Command).Output);
     }
 
