@@ -275,22 +275,22 @@ namespace Pelex.Core
         // de 60 fps a taxa cresce com o fps.
         public static VideoLimits Video(ConnectionMode mode, VideoQuality quality, int fps)
         {
-            bool miracast = mode == ConnectionMode.Ip;
+            bool byIp = mode == ConnectionMode.Ip;
             // Ip uses fixed rates whatever the fps. Elsewhere the factor is 1 up to 60 fps. Above
             // that, USB scales linearly (90 fps gives 1.5, 120 gives 2.0), while other modes use
             // 1.25 up to 90 fps and 1.5 beyond.
-            double rate = miracast || fps <= 60 ? 1.0
+            double rate = byIp || fps <= 60 ? 1.0
                         : mode == ConnectionMode.Usb ? fps / 60.0
                         : fps <= 90 ? 1.25 : 1.5;
             switch (quality)
             {
-                case VideoQuality.Light: return miracast ? Limits(960, 1500) : Limits(1024, 3000 * rate);
+                case VideoQuality.Light: return byIp ? Limits(960, 1500) : Limits(1024, 3000 * rate);
                 // Example: Wifi, Balanced, 90 fps gives 8000 × 1.25 = 10000 kbps with size 1600.
-                case VideoQuality.Balanced: return miracast ? Limits(1280, 3000) : Limits(1600, 8000 * rate);
-                case VideoQuality.High: return miracast ? Limits(1600, 6000) : Limits(1920, 16000 * rate);
+                case VideoQuality.Balanced: return byIp ? Limits(1280, 3000) : Limits(1600, 8000 * rate);
+                case VideoQuality.High: return byIp ? Limits(1600, 6000) : Limits(1920, 16000 * rate);
                 // The default branch covers the top level and any other value. Outside Ip it
                 // returns size 0, so no --max-size is sent, and 24000 kbps times the factor.
-                default: return miracast ? Limits(1920, 10000) : Limits(0, 24000 * rate);
+                default: return byIp ? Limits(1920, 10000) : Limits(0, 24000 * rate);
             }
         }
 

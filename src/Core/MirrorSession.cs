@@ -294,7 +294,7 @@ namespace Pelex.Core
             // Every other line is logged, even one from a stale process, before the checks under
             // the lock.
             WriteLog(line);
-            string audioProblem, videoHint;
+            string audioProblem, hint;
 
             lock (gate)
             {
@@ -332,10 +332,10 @@ namespace Pelex.Core
                     this.audioProblem = audioProblem;
                 }
 
-                videoHint = LogTranslator.Explain(line);
-                if (videoHint != null && lastHint == null)
+                hint = LogTranslator.Explain(line);
+                if (hint != null && lastHint == null)
                 {
-                    lastHint = videoHint;
+                    lastHint = hint;
                 }
 
                 if (line.Contains("INFO: Device:"))

@@ -100,7 +100,7 @@ namespace Pelex.Core {
                     // Only the upper bound of the size range is kept: "64x64-4096x2176" gives
                     // MaxSide 4096.
                     Match size = Regex.Match(listing, "\\bsize-range = \"\\d+x\\d+-(\\d+)x(\\d+)\"");
-                    Match block_size = Regex.Match(listing, "\\bblock-size = \"(\\d+)x(\\d+)\"");
+                    Match blockSize = Regex.Match(listing, "\\bblock-size = \"(\\d+)x(\\d+)\"");
                     Match fps = Regex.Match(listing, "\\bframe-rate-range = \"\\d+-(\\d+)\"");
                     // Without a size range the encoder is skipped whatever else it lists.
                     if (!size.Success) {
@@ -108,8 +108,8 @@ namespace Pelex.Core {
                     }
 
                     var encoder = new Encoder {
-                        BlockWidth = block_size.Success ? Number(block_size, 1) : 16,
-                        BlockHeight = block_size.Success ? Number(block_size, 2) : 16,
+                        BlockWidth = blockSize.Success ? Number(blockSize, 1) : 16,
+                        BlockHeight = blockSize.Success ? Number(blockSize, 2) : 16,
                         MaxSide = Math.Max(Number(size, 1), Number(size, 2)),
                         MaxFps = fps.Success ? Number(fps, 1) : int.MaxValue,
                     };

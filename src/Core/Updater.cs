@@ -170,11 +170,11 @@ namespace Pelex.Core {
                         entry.ExtractToFile(staged, true);
                     }
 
-                    Version staged_version;
+                    Version stagedVersion;
                     // A missing or unparsable file version fails the check just like a different
                     // version does.
-                    if (!Version.TryParse(FileVersionInfo.GetVersionInfo(staged).FileVersion, out staged_version)
-                        || Normalize(staged_version) != release.Version) {
+                    if (!Version.TryParse(FileVersionInfo.GetVersionInfo(staged).FileVersion, out stagedVersion)
+                        || Normalize(stagedVersion) != release.Version) {
                         throw new InvalidDataException("O pacote baixado não é da versão " + release.Name + ".");
                     }
 
