@@ -6,6 +6,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
+using Pelex.Core;
 using Pelex.UI;
 
 namespace Pelex
@@ -18,7 +19,7 @@ namespace Pelex
             // Mono blocks a pool thread on each read of a session's output and on its exit wait,
             // so a higher floor leaves threads for the device list and for stopping sessions.
             ThreadPool.SetMinThreads(32, 32);
-            bool updated = args.Contains("--atualizado");
+            bool updated = args.Contains(Updater.UpdatedArgument);
             bool first;
             using (var single = new Mutex(true, @"Pelex.SingleInstance", out first)) {
                 Application.EnableVisualStyles();

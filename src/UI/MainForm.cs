@@ -366,7 +366,7 @@ namespace Pelex.UI
         {
             bool ready = engine.IsInstalled;
             banner.Visible = !ready;
-            engineLabel.Text = ready ? "Motor scrcpy 5.0.1 pronto" : "Motor não instalado";
+            engineLabel.Text = ready ? "Motor scrcpy " + Engine.Version + " pronto" : "Motor não instalado";
             if (ready)
             {
                 adb = new Adb(engine.AdbPath);
@@ -376,7 +376,7 @@ namespace Pelex.UI
             else
             {
                 bannerText.Text =
-                    "Falta baixar o motor de captura: scrcpy 5.0.1, de código aberto, cerca de 11 MB, " +
+                    "Falta baixar o motor de captura: scrcpy " + Engine.Version + ", de código aberto, cerca de 11 MB, " +
                     "direto do GitHub oficial. Só é preciso uma vez.";
             }
             UpdateButtons();
