@@ -176,7 +176,8 @@ namespace Pelex.Core
         /// Refusals logged more than 10 s after launch are treated as ordinary failures, not
         /// retried. FpsLine captures one to four digits from lines such as "INFO: 60 fps".
         /// </summary>
-        private static readonly TimeSpan EncoderCheckWindow = TimeSpan.FromSeconds(10); private static readonly Regex FpsLine = new Regex(@"^INFO: (\d{1,4}) fps\b");
+        private static readonly TimeSpan EncoderCheckWindow = TimeSpan.FromSeconds(10);
+        private static readonly Regex FpsLine = new Regex(@"^INFO: (\d{1,4}) fps\b");
         /// <summary>
         /// OnExit treats this exit code as a lost device. Only this code, on a network mode after
         /// the session was running, leads to reconnection.

@@ -391,8 +391,7 @@ namespace Pelex.UI
             installButton.Enabled = false;
             try
             {
-                Action<int> progress = percent => bannerText.Text = "Baixando o motor de captura... " + percent + "%";
-                await engine.InstallAsync(progress);
+                await engine.InstallAsync(percent => bannerText.Text = "Baixando o motor de captura... " + percent + "%");
                 AppendLog("Motor instalado em " + engine.Folder);
                 ConnectEngine();
             }

@@ -62,7 +62,7 @@ namespace Pelex.UI
 
             (useH265 ? h265 : h264).Checked = true;
             // The checked option also gets the initial focus; false selects H.264.
-            ActiveControl = useH265 ? (Control)h265 : h264;
+            ActiveControl = useH265 ? h265 : h264;
         }
 
         private static RadioButton Option(string text)

@@ -122,7 +122,7 @@ namespace Pelex.UI
             ShowStatus("Baixando a versão " + latest.Name + "...", false);
             var result = DialogResult.None;
             try {
-                await updater.InstallAsync(latest, (int percent) => ShowStatus("Baixando a versão " + latest.Name + "... " + percent + "%", false), installing.Token);
+                await updater.InstallAsync(latest, percent => ShowStatus("Baixando a versão " + latest.Name + "... " + percent + "%", false), installing.Token);
                 result = DialogResult.OK;
             } catch (OperationCanceledException) {
                 // Reached when the install ends by cancellation, which closes the dialog with
